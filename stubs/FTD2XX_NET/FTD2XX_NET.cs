@@ -1,5 +1,6 @@
 // Stand-in for FTDI's FTD2XX_NET wrapper and its D2XX driver, which cannot run here. It simulates
-// one USB-serial adapter plugged in; only the members that CogBootloader calls are here.
+// one USB-serial adapter plugged in, with the headset's bootloader (Headset.cs) behind it; only the
+// members that CogBootloader calls are here.
 namespace FTD2XX_NET
 {
     public class FTDI
@@ -18,6 +19,8 @@ namespace FTD2XX_NET
 
         private const string adapterDescription = "Stand-in USB Serial Adapter";
         private const string adapterSerial = "STUB0001";
+
+        private readonly Headset headset = new Headset();
 
         public FT_STATUS GetNumberOfDevices(ref uint devCount)
         {
@@ -61,15 +64,24 @@ namespace FTD2XX_NET
             return FT_STATUS.FT_OK;
         }
 
-        // Nothing answers behind the adapter, so every read ends at once with no bytes.
+        // Hands out one queued byte a call; with none queued it ends at once with no bytes.
         public FT_STATUS Read(byte[] buffer, uint count, ref uint bytesRead)
         {
             bytesRead = 0;
+            if (headset.Replies.Count > 0)
+            {
+                buffer[0] = headset.Replies.Dequeue();
+                bytesRead = 1;
+            }
             return FT_STATUS.FT_OK;
         }
 
         public FT_STATUS Write(byte[] buffer, int count, ref uint bytesWritten)
         {
+            for (int i = 0; i < count; i++)
+            {
+                headset.Receive(buffer[i]);
+            }
             bytesWritten = (uint)count;
             return FT_STATUS.FT_OK;
         }
