@@ -112,9 +112,9 @@ namespace EvbeBex
                 if (readPacket().SequenceEqual(resWrite))
                 {
                     sendMessage("Flashing Block " + (i + 1) + " of " + records.Length);
-                    // Computed from i before it advances, so with 50 records the last block shows
-                    // 100*49/50 = 98.
-                    setProg((int)Math.Round(100.0 * i / records.Length));
+                    // Counts finished blocks from i + 1, like the log line, so the last block shows
+                    // 100.
+                    setProg((int)Math.Round(100.0 * (i + 1) / records.Length));
                 }
                 else
                 {
