@@ -85,6 +85,11 @@ namespace EvbeBex
 
             foreach (byte[] record in hexFileBin)
             {
+                // A blank line gives an empty record, which holds nothing to place.
+                if (record.Length == 0)
+                {
+                    continue;
+                }
                 int byteCount = record[0];
                 int recordType = record[3];
                 switch (recordType)

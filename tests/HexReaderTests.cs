@@ -17,7 +17,8 @@ namespace EvbeBex.Tests
                 ":020010001122BB",      // 0x9D000010..0x9D000011, after a gap
                 ":020000041FC01B",      // base 0x1FC00000, the boot sector
                 ":0400000001020304F2",  // left out
-                ":00000001FF"
+                ":00000001FF",
+                ""                      // a blank line at the end
             });
             var hexFile = new HexReader(fname);
 
