@@ -114,7 +114,7 @@ namespace EvbeBex
                         Array.Copy(record, 4L, flashMemory, PA_TO_VFA(virtAddr), (long)byteCount);
                         break;
                     case 2:
-                        segmentBase = ((record[4] << 16) & 0xFF0000) | ((record[5] << 8) & 0xFF00);
+                        segmentBase = ((record[4] << 12) & 0xFF000) | ((record[5] << 4) & 0xFF0);
                         linearBase = 0;
                         break;
                     case 4:
