@@ -17,7 +17,7 @@ namespace EvbeBex
         private Button buttonSearch;
         private ComboBox comboBoxDevices;
         private Button buttonLoadHex;
-        private Button button3;
+        private Button buttonFlash;
         private TextBox textBoxHexFile;
         private TextBox textBoxInfo;
         private ProgressBar progressBarDL;
@@ -36,9 +36,9 @@ namespace EvbeBex
         }
         
         /// <summary>
-        /// Wired to buttonLoadHex. Cancelling the dialog keeps the previously chosen path.
+        /// Cancelling the dialog keeps the previously chosen path.
         /// </summary>
-        private void button2_Click(object sender, EventArgs e)
+        private void buttonLoadHex_Click(object sender, EventArgs e)
         {
             var fileOpen = new OpenFileDialog
             {
@@ -68,7 +68,7 @@ namespace EvbeBex
             }
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void buttonFlash_Click(object sender, EventArgs e)
         {
             // An adapter and a file must both be chosen; otherwise the click does nothing.
             if (comboBoxDevices.SelectedIndex != -1 && textBoxHexFile.Text != "") {
@@ -134,7 +134,7 @@ namespace EvbeBex
             this.buttonSearch = new Button();
             this.comboBoxDevices = new ComboBox();
             this.buttonLoadHex = new Button();
-            this.button3 = new Button();
+            this.buttonFlash = new Button();
             this.textBoxHexFile = new TextBox();
             this.textBoxInfo = new TextBox();
             this.progressBarDL = new ProgressBar();
@@ -172,17 +172,17 @@ namespace EvbeBex
             this.buttonLoadHex.TabIndex = 2;
             this.buttonLoadHex.Text = "Load HEX";
             this.buttonLoadHex.UseVisualStyleBackColor = true;
-            this.buttonLoadHex.Click += new EventHandler(this.button2_Click);
+            this.buttonLoadHex.Click += new EventHandler(this.buttonLoadHex_Click);
             // 
-            // button3
+            // buttonFlash
             // 
-            this.button3.Location = new Point(345, 157);
-            this.button3.Name = "button3";
-            this.button3.Size = new Size(107, 23);
-            this.button3.TabIndex = 4;
-            this.button3.Text = "Flash";
-            this.button3.UseVisualStyleBackColor = true;
-            this.button3.Click += new EventHandler(this.button3_Click);
+            this.buttonFlash.Location = new Point(345, 157);
+            this.buttonFlash.Name = "buttonFlash";
+            this.buttonFlash.Size = new Size(107, 23);
+            this.buttonFlash.TabIndex = 4;
+            this.buttonFlash.Text = "Flash";
+            this.buttonFlash.UseVisualStyleBackColor = true;
+            this.buttonFlash.Click += new EventHandler(this.buttonFlash_Click);
             // 
             // textBoxHexFile
             // 
@@ -268,7 +268,7 @@ namespace EvbeBex
             this.Controls.Add(this.progressBarDL);
             this.Controls.Add(this.textBoxInfo);
             this.Controls.Add(this.textBoxHexFile);
-            this.Controls.Add(this.button3);
+            this.Controls.Add(this.buttonFlash);
             this.Controls.Add(this.buttonLoadHex);
             this.Controls.Add(this.comboBoxDevices);
             this.Controls.Add(this.buttonSearch);
