@@ -217,7 +217,7 @@ namespace EvbeBex
                 index = (uint)((crc >> 12) ^ b);
                 crc = (ushort)(crcTable[index & 0x0F] ^ (crc << 4));
             }
-            return (ushort)(crc & 0xFFFF);
+            return crc;
         }
 
         private string[] deviceSearch()

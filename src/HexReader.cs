@@ -111,7 +111,7 @@ namespace EvbeBex
                         {
                             minAddr = virtAddr;
                         }
-                        Array.Copy(record, 4L, flashMemory, PA_TO_VFA(virtAddr), (long)byteCount);
+                        Array.Copy(record, 4, flashMemory, PA_TO_VFA(virtAddr), byteCount);
                         break;
                     case 2:
                         segmentBase = ((record[4] << 12) & 0xFF000) | ((record[5] << 4) & 0xFF0);
