@@ -70,7 +70,7 @@ namespace EvbeBex
                 byte[] response = readPacket();
                 // Only the first byte is checked here, while the erase and write replies must
                 // match exactly.
-                if (response.Length > 0 && response[0] == 0x01)
+                if (response.Length > 0 && response[0] == resGetVer[0])
                 {
                     sendMessage("Connected to Bootloader");
                     sendMessage("Device ID: " + Encoding.Default.GetString(response));
